@@ -15,10 +15,10 @@ using Obrotro.Xaxd.DistributedTracing;
 
 using static Obrotro.Xaxd.Cdf.Net.Trace;
 
-using Diagnostics = System.Diagnostics;
-
 namespace Obrotro.UpdateServices.EventLogManagement
 {
+    using Diagnostics = System.Diagnostics;
+
     public static class Log
     {
         private static LogSink[] m_TraceSinks = Array.Empty<LogSink>();
@@ -177,6 +177,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
         [Conditional("DEBUG")]
         public static void DebugMsg(object obj)
         {
+            DebugMsg(m_BaseSourceModule, obj);
         }
 
         [Conditional("DEBUG")]
@@ -188,6 +189,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
         [Conditional("DEBUG")]
         public static void DebugMsg(string format, params object[] args)
         {
+            DebugMsg(m_BaseSourceModule, format, args);
         }
 
         [Conditional("DEBUG")]
@@ -679,7 +681,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
                 {
                     try
                     {
-                        var fullPath = Path.GetDirectoryName(logPath) + "\\old\\" + Path.GetFileName(logPath);
+                        var fullPath = Path.Combine(Path.GetDirectoryName(logPath), "old", Path.GetFileName(logPath));
 
                         Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
                         m_TheFile.Close();

@@ -13,6 +13,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
     using Obrotro.CloudServices.Security.CCAuth.Net;
     using Obrotro.CloudServices.Security.CCAuth.Security;
     using Obrotro.Diagnostics.Tracing;
+    using Obrotro.UpdateServices.ClientService;
     using Microsoft.Win32;
     using Newtonsoft.Json;
     using Polly;

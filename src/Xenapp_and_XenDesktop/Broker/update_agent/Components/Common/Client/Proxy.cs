@@ -3,7 +3,6 @@ using System.Net;
 using System.Diagnostics;
 using Obrotro.UpdateServices;
 using Obrotro.GroupPolicy.Accessors;
-using Obrotro.Ica;
 using System.Linq;
 using Obrotro.UpdateServices.UpdateAgent.Model;
 using Obrotro.Network;
