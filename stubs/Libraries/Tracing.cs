@@ -60,7 +60,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// <summary>Traces a verbose message.</summary>
         public void TraceVerbose(string message) => Write("Verbose", message);
 
-        internal void Write(string level, string message)
+        private void Write(string level, string message)
         {
             System.Diagnostics.Trace.WriteLine($"{m_Name} {level}: {message}");
         }
