@@ -60,8 +60,10 @@ namespace Obrotro.UpdateServices.Tests
             while (true)
             {
                 added = Files().Where(f => !before.Contains(f)).OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).ToArray();
-                events = added.Select(Parse).ToList();
-                if (until == null || until(events) || DateTime.UtcNow > deadline)
+                // A file that does not parse yet is still being written: read it again on the next poll.
+                var parsed = added.Select(Parse).ToList();
+                events = parsed.Where(e => e != null).ToList();
+                if ((!parsed.Contains(null) && (until == null || until(events))) || DateTime.UtcNow > deadline)
                 {
                     break;
                 }
@@ -78,10 +80,25 @@ namespace Obrotro.UpdateServices.Tests
 
         private static EventRecord Parse(string file)
         {
-            var text = File.ReadAllText(file);
+            try
+            {
+                return ParseText(File.ReadAllText(file));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static EventRecord ParseText(string text)
+        {
             string Field(string name) => text.Split('\n').First(l => l.StartsWith(name + ": ")).Substring(name.Length + 2);
             var count = int.Parse(Field("ReplacementStrings"));
             var strings = text.Substring(text.IndexOf('\n', text.IndexOf("ReplacementStrings: ")) + 1).Split('\0');
+            if (strings.Length <= count)
+            {
+                return null; // each string ends with '\0': not all of them are written yet
+            }
             return new EventRecord
             {
                 InstanceId = long.Parse(Field("InstanceID")),

@@ -117,7 +117,7 @@ namespace Obrotro.UpdateServices.Tests
             var pacFile = Path.Combine(Path.GetTempPath(), "obrotro-test.pac");
             if (registry?.Contains("PROXY") == true || registry == "DIRECT")
             {
-                File.WriteAllText(pacFile, $"function FindProxyForURL(url, host) {{ return host == 'cdn.example.com' ? '{registry}' : 'DIRECT'; }}");
+                File.WriteAllText(pacFile, $"function FindProxyForURL(url, host) {{ return !dnsDomainIs(host, '.local') && shExpMatch(host, '*.example.com') ? '{registry}' : 'DIRECT'; }}");
                 registry = new Uri(pacFile).AbsoluteUri;
             }
             else if (registry == "missing.pac")

@@ -1,9 +1,11 @@
 // Stand-in for Obrotro.Network's WinHttp, the maker's wrapper of Windows' WinHTTP auto-proxy service, which
 // this host does not have. Only the members that Proxy.cs calls: the PAC script at the auto-config URL is
-// fetched and its FindProxyForURL run with the Jint JavaScript engine.
+// fetched and its FindProxyForURL run with the Jint JavaScript engine, after the PAC runtime's host and address
+// functions (the date and time ones are left out).
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Jint;
 
@@ -59,17 +61,22 @@ namespace Obrotro.Network
             public IntPtr ProxyBypass;
         }
 
-        private sealed class Session
-        {
-            public string ProxyBypass;
-        }
+        // The PAC runtime's string functions; the address ones are set from C# below.
+        private const string PacFunctions = @"
+            function isPlainHostName(host) { return host.indexOf('.') < 0; }
+            function dnsDomainIs(host, domain) { return host.length >= domain.length && host.substring(host.length - domain.length) == domain; }
+            function localHostOrDomainIs(host, hostdom) { return host == hostdom || (isPlainHostName(host) && hostdom.indexOf(host + '.') == 0); }
+            function dnsDomainLevels(host) { return host.split('.').length - 1; }
+            function shExpMatch(str, shexp) {
+                return new RegExp('^' + shexp.replace(/[.+^${}()|[\]\\]/g, '\\$&').replace(/\*/g, '.*').replace(/\?/g, '.') + '$').test(str);
+            }";
 
         /// <summary>
         /// Opens a session; its handle is freed with WinHttpCloseHandle.
         /// </summary>
         public static IntPtr WinHttpOpen(string agent, AccessType accessType, string proxy, string proxyBypass, int flags)
         {
-            return GCHandle.ToIntPtr(GCHandle.Alloc(new Session { ProxyBypass = proxyBypass }));
+            return GCHandle.ToIntPtr(GCHandle.Alloc(new object()));
         }
 
         /// <summary>
@@ -102,7 +109,12 @@ namespace Obrotro.Network
                     script = client.DownloadString(options.AutoConfigUrl);
                 }
 
-                var engine = new Engine();
+                var engine = new Engine()
+                    .SetValue("dnsResolve", new Func<string, string>(DnsResolve))
+                    .SetValue("isResolvable", new Func<string, bool>(host => DnsResolve(host) != null))
+                    .SetValue("myIpAddress", new Func<string>(() => DnsResolve(Dns.GetHostName()) ?? "127.0.0.1"))
+                    .SetValue("isInNet", new Func<string, string, string, bool>(IsInNet));
+                engine.Execute(PacFunctions);
                 engine.Execute(script);
                 result = engine.Invoke("FindProxyForURL", url, new Uri(url).Host).AsString();
             }
@@ -121,13 +133,34 @@ namespace Obrotro.Network
                 proxyInfo.Proxy = Marshal.StringToHGlobalUni(string.Join(";", proxies));
             }
 
-            var bypass = ((Session)GCHandle.FromIntPtr(session).Target).ProxyBypass;
-            if (bypass != null)
+            return true;
+        }
+
+        // The host's first IPv4 address, or null when it does not resolve.
+        private static string DnsResolve(string host)
+        {
+            try
             {
-                proxyInfo.ProxyBypass = Marshal.StringToHGlobalUni(bypass);
+                return Dns.GetHostAddresses(host).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
+            }
+            catch (SocketException)
+            {
+                return null;
+            }
+        }
+
+        // Whether the host's address, masked, is the pattern masked.
+        private static bool IsInNet(string host, string pattern, string mask)
+        {
+            if (!IPAddress.TryParse(host, out var address) && !IPAddress.TryParse(DnsResolve(host) ?? string.Empty, out address))
+            {
+                return false;
             }
 
-            return true;
+            var bytes = address.GetAddressBytes();
+            var patternBytes = IPAddress.Parse(pattern).GetAddressBytes();
+            var maskBytes = IPAddress.Parse(mask).GetAddressBytes();
+            return bytes.Length == maskBytes.Length && bytes.Select((b, i) => (b & maskBytes[i]) == (patternBytes[i] & maskBytes[i])).All(same => same);
         }
     }
 }
