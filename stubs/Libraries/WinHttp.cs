@@ -152,12 +152,13 @@ namespace Obrotro.Network
         // Whether the host's address, masked, is the pattern masked.
         private static bool IsInNet(string host, string pattern, string mask)
         {
-            if (!IPAddress.TryParse(host, out var address) && !IPAddress.TryParse(DnsResolve(host) ?? string.Empty, out address))
+            var resolved = DnsResolve(host); // an address literal resolves to itself
+            if (resolved == null)
             {
                 return false;
             }
 
-            var bytes = address.GetAddressBytes();
+            var bytes = IPAddress.Parse(resolved).GetAddressBytes();
             var patternBytes = IPAddress.Parse(pattern).GetAddressBytes();
             var maskBytes = IPAddress.Parse(mask).GetAddressBytes();
             return bytes.Length == maskBytes.Length && bytes.Select((b, i) => (b & maskBytes[i]) == (patternBytes[i] & maskBytes[i])).All(same => same);
