@@ -145,6 +145,8 @@ namespace Obrotro.UpdateServices.Tests
         {
             var sink = new RecordingSink();
             Log.FixedLogSink = sink;
+            // A second Init keeps the sinks already there, the fixed one among them.
+            Log.Init(typeof(TestLog), "UpdateServicesTest");
             var module = new LogSourceModule("AnyModule");
 
             Log.TraceMsg(module, "info");

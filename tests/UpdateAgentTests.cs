@@ -95,6 +95,7 @@ namespace Obrotro.UpdateServices.Tests
             using (new RegistryValue(failures, DebugUtility.ForcedFailure.ServiceStartFailure, 1))
             {
                 Assert.Equal("7.1", VersionHelper.GetStringRegistryKeyValue(AgentKey, "Version"));
+                Assert.Null(VersionHelper.GetStringRegistryKeyValue(AgentKey + @"\Missing", "Version"));
                 Assert.Equal(1, VersionHelper.GetRegistryKeyValue(DebugUtility.ForcedFailure.UpdateAgentForcedFailureRoot, DebugUtility.ForcedFailure.ServiceStartFailure, 0));
                 Assert.Equal(0, VersionHelper.GetRegistryKeyValue(DebugUtility.ForcedFailure.UpdateAgentForcedFailureRoot, DebugUtility.ForcedFailure.ServiceStopFailure, 0));
 

@@ -38,7 +38,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
         {
             get
             {
-                return m_FixedLogSink.Sink;
+                return m_FixedLogSink?.Sink;
             }
             set
             {
@@ -168,7 +168,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
                     }
                 }
 
-                m_TraceSinks = sinks.ToArray();
+                m_TraceSinks = m_TraceSinks.Concat(sinks).ToArray();
             }
         }
 
@@ -249,7 +249,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
 
         public static void TraceErr(LogSourceModule source, string format, params object[] args)
         {
-            Trace(source, Category.Error, SeverityLevel.INFO, format, args);
+            Trace(source, Category.Error, SeverityLevel.ERROR, format, args);
         }
 
         public static bool IsEnabled(LogSourceModule source, Category category, int level)
@@ -488,7 +488,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
         // Common methods for sinks to the console and to the debugger output window
         private abstract class SimpleLogSink : LogSink
         {
-            private static readonly IList<Regex> ModulesToLog = new List<Regex>();
+            private readonly IList<Regex> ModulesToLog = new List<Regex>();
 
             private readonly SeverityLevel m_MaxLevel;
 
@@ -516,7 +516,7 @@ namespace Obrotro.UpdateServices.EventLogManagement
                 }
             }
 
-            private static bool IsMatch(string searchPhrase)
+            private bool IsMatch(string searchPhrase)
             {
                 if (ModulesToLog.Count == 0)
                 {

@@ -290,6 +290,11 @@ namespace Obrotro.UpdateServices.UpdateAgent
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Constants.WebSocketKey, false))
                 {
+                    if (key == null)
+                    {
+                        throw new Exception("Registry key not found: " + Constants.WebSocketKey);
+                    }
+
                     if (key.GetValueKind(Constants.SiteAddressValueName) != RegistryValueKind.String)
                     {
                         throw new Exception("Unexpected registry key value type for SiteAddress.");
@@ -364,6 +369,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                         retryCount,
                         responseRecieved.Result != null ? (object)responseRecieved.Result.StatusCode : responseRecieved.Exception.Message,
                         timespan.ToString());
+                        responseRecieved.Result?.Dispose();
                     });
 
                 TraceModule<VdaUpdateServiceTraceModuleInstaller>.TraceInformation("GetResponseFromRequestAsync: Invoking Request with retry policy");

@@ -95,7 +95,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName, false))
             {
-                return (string)key.GetValue(valueName);
+                return (string)key?.GetValue(valueName);
             }
         }
 

@@ -46,7 +46,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
             try
             {
                 string upgradeInfoStr = VersionHelper.GetRegistryKeyValue<string>(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\UpdateServices\UpdateAgent\InstallManager", "UpgradeInfo", string.Empty);
-                if (upgradeInfoStr != null)
+                if (!string.IsNullOrEmpty(upgradeInfoStr))
                 {
                     UpgradeInfo upgradeinfo = JsonConvert.DeserializeObject<UpgradeInfo>(upgradeInfoStr);
                     CdnEndpoint = upgradeinfo.DownloadLink;
