@@ -274,7 +274,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
         private void GetConnectionInfo(out string updateControllerAddress, out string privateKey, out string customerId, out string instanceId, out string virtualSiteId)
         {
             string siteAddress;
-            string keyData, keyData2;
+            string siteAddressPattern;
 
             KeyData keyDataObject = KeyUtils.ReadKeyData();
 
@@ -332,17 +332,15 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 }
             }
 
-            keyData = @"^(?<proto>\w+)://(?<address>[^/:]+){1}(?<port>:\d+)?";
-            var m = System.Text.RegularExpressions.Regex.Match(siteAddress, keyData, System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1));
+            siteAddressPattern = @"^(?<proto>\w+)://(?<address>[^/:]+){1}(?<port>:\d+)?";
+            var m = System.Text.RegularExpressions.Regex.Match(siteAddress, siteAddressPattern, System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1));
 
             if (!m.Success)
             {
                 throw new Exception("Failed to match DDC address in string " + siteAddress);
             }
 
-            keyData2 = m.Result("${address}");
-
-            updateControllerAddress = "https://" + keyData2;
+            updateControllerAddress = "https://" + m.Result("${address}");
         }
 
         /// <summary>
