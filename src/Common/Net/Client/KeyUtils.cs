@@ -57,7 +57,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                     {
                         foreach (var managementObject in myObjectSearcher.Get())
                         {
-                            persistentDataLocation = ((ManagementObject)managementObject)["PersistentDataLocation"].ToString();
+                            persistentDataLocation = managementObject["PersistentDataLocation"].ToString();
                             break;
                         }
                     }
