@@ -257,7 +257,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 String proxy = Marshal.PtrToStringUni(proxyInfo.Proxy);
                 if (proxy == null)
                 {
-                    CustomLogger.TraceInfo(("ReadProxyConfigViaPac: PAC file query returned \"DIRECT\", indicating no proxy to be used"));
+                    CustomLogger.TraceInfo("ReadProxyConfigViaPac: PAC file query returned \"DIRECT\", indicating no proxy to be used");
                     CustomLogger.EventLogManager.DetectedInfo("Obrotro VDA Upgrade Agent Service", EventIds.ProxyViaPacDirect);
 
                     return null;
