@@ -1,7 +1,6 @@
 namespace Obrotro.UpdateServices.UpdateAgent
 {
     using System;
-    using System.Globalization;
     using System.IO;
     using System.Net;
     using System.Net.Http;
@@ -395,9 +394,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 TraceModule<VdaUpdateServiceTraceModuleInstaller>.TraceInformation("GetResponseFromRequestAsync: Request Completed");
                 try
                 {
-                    string status = ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture);
                     T responseData = default(T);
-                    if (status == "200")
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
                         var result = await this.ReadObjectResponseAsync<T>(response, true).ConfigureAwait(false);
                         responseData = result.Object;
