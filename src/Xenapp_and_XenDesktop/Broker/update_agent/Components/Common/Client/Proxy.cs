@@ -106,7 +106,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
         private static WebProxy ReadProxyConfig(ProxyConfigurationSource location, string destionationUrl)
         {
-            CustomLogger.TraceInfo($"ReadProxyConfig:Entry. Proxy Configuration Source is {location.ToString()} Destination Url is {destionationUrl}");
+            CustomLogger.TraceInfo($"ReadProxyConfig:Entry. Proxy Configuration Source is {location} Destination Url is {destionationUrl}");
 
             string proxySettings = null;
             string logMessage = null;

@@ -31,7 +31,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
         public UpdateControllerClient(IApiClient apiClient)
         {
-            CustomLogger.TraceInfo($"New Object Instantiation:UpdateControllerClient");
+            CustomLogger.TraceInfo("New Object Instantiation:UpdateControllerClient");
             this._apiClient = apiClient;
             this._apiClient.GenerateRequestSettings(VdaServiceName, BaseServiceUri);
         }
@@ -42,9 +42,9 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
         public void Refresh()
         {
-            CustomLogger.TraceVerb($"Refresh Entry. Invoking GenerateRequestSettings");
+            CustomLogger.TraceVerb("Refresh Entry. Invoking GenerateRequestSettings");
             this._apiClient.GenerateRequestSettings(VdaServiceName, BaseServiceUri);
-            CustomLogger.TraceVerb($"RefreshKeys Exit");
+            CustomLogger.TraceVerb("RefreshKeys Exit");
         }
 
         /// <summary>
